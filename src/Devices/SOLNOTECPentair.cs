@@ -49,6 +49,18 @@ namespace SOLNOTEC.Devices {
         Controller = controller;
     }
 
+    /// <summary>
+    /// opens the link to the controller at address:port, closing any old one
+    /// </summary>
+    public void Connect(string address, int port = defaultPort) {
+        close();
+        Address = address;
+        Port = port;
+        rx = new PCQueue<string>(_queue) { onConsole = onConsole };
+        tcp = new SOLNOTECTcp(address, port, reconnectSeconds, _connected, _error, _data, _invalidIP) { onConsole = onConsole, onException = onException };
+        tcp.Start();
+    }
+
     public override void Dispose() {
         onConsole?.Invoke("SOLNOTECPentair disposed: " + Address);
         close();
@@ -260,7 +272,7 @@ namespace SOLNOTEC.Devices {
             JArray t = o["objectList"] as JArray;
             if (t == null) return;
             // append JSON payload into all new and changed objects
-            bool changed = Objects.merge(t);
+            bool changed = Objects.update(t);
             // Until the first answer to the Query request arrives, other replies only merge into
             // Objects; devices are built once, from the reply whose queryID matches queried.
             if (!isLoaded) {
@@ -502,7 +514,7 @@ namespace SOLNOTEC.Devices {
     }
 
     private Dictionary<int, string> heatSources() {
-        HashSet<string> cooling = new HashSet<string>(Objects.OfType(PoolControllerIntellibrite.obj).Select(so => so.Subtype));
+        HashSet<string> cooling = new HashSet<string>(Objects.OfType(PoolControllerHeater.obj).Select(so => so.Subtype));
         bool hc = cooling.Contains("SOLAR");
         // Heat source keys are built from the present subtypes; for example subtypes SOLAR and GAS
         // give keys 1, 3, 4, 5 and 6, assuming GAS is not in notHeater.

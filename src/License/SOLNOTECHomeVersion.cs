@@ -84,7 +84,7 @@ namespace SOLNOTEC.License
       Match m = Match.Empty;
       foreach (string s in new[] { @"<(3).(\d{3,4}).(\d) OS", @"<(1)-(\d{1,5}).(\d+).(\d+) SW" })
       {
-        m = Regex.Match((b ?? string.Empty), Regex.Escape(s));
+        m = Regex.Match((b ?? string.Empty), s);
         if (m.Success) break;
       }
 
