@@ -49,7 +49,10 @@ namespace SOLNOTEC.Devices
 
     public string text(string objnam, string key) //* param string for objnam, nil if unknown
     {
-      return this[objnam]?[key];
+      lock (cObjects)
+      {
+        return this[objnam]?[key];
+      }
     }
 
     internal bool update(JArray b) //* update existing database from Pentair JSON objects, true when an object got its type
@@ -71,11 +74,11 @@ namespace SOLNOTEC.Devices
             i = new PentairObject(h);
             cObjects[h] = i;
           }
-        }
 
-        bool t = i.Type.Length > 0;
-        i.update(n);
-        if (!t && i.Type.Length > 0) l = true;
+          bool t = i.Type.Length > 0;
+          i.update(n);
+          if (!t && i.Type.Length > 0) l = true;
+        }
       }
 
       return l;
