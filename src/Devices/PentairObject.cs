@@ -93,30 +93,30 @@ namespace SOLNOTEC.Devices
       return b;
     }
 
-    internal bool update(JObject b) //* update existing object from Pentair JSON params
+    internal bool update(JObject values) //* update existing object from Pentair JSON params
     {
-      string i, l;
-      bool n = false;
+      string key, value;
+      bool changed = false;
 
-      foreach (JProperty h in b.Properties())
+      foreach (JProperty property in values.Properties())
       {
-        if ((h.Value.Type == JTokenType.Object) || (h.Value.Type == JTokenType.Array)) continue;
+        if ((property.Value.Type == JTokenType.Object) || (property.Value.Type == JTokenType.Array)) continue;
 
-        i = h.Name;
-        l = (string)h.Value;
-        if (string.IsNullOrEmpty(i) || l == null || l == i) continue;
+        key = property.Name;
+        value = (string)property.Value;
+        if (string.IsNullOrEmpty(key) || value == null || value == key) continue;
 
-        string o;
-        if (Params.TryGetValue(i, out o))
+        string old;
+        if (Params.TryGetValue(key, out old))
         {
-          if (o == l) continue;
+          if (old == value) continue;
         }
 
-        Params[i] = l;
-        n = true;
+        Params[key] = value;
+        changed = true;
       }
 
-      return n;
+      return changed;
     }
 
     public override string ToString()

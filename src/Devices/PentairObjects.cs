@@ -55,33 +55,33 @@ namespace SOLNOTEC.Devices
       }
     }
 
-    internal bool update(JArray b) //* update existing database from Pentair JSON objects, true when an object got its type
+    internal bool update(JArray objects) //* update existing database from Pentair JSON objects, true when an object got its type
     {
-      string h;
-      PentairObject i;
-      bool l = false;
+      string objnam;
+      PentairObject obj;
+      bool typed = false;
 
-      foreach (JObject s in b.OfType<JObject>())
+      foreach (JObject entry in objects.OfType<JObject>())
       {
-        h = (string)s["objnam"];
-        JObject n = s["params"] as JObject;
-        if (string.IsNullOrEmpty(h) || n == null) continue;
+        objnam = (string)entry["objnam"];
+        JObject values = entry["params"] as JObject;
+        if (string.IsNullOrEmpty(objnam) || values == null) continue;
 
         lock (cObjects)
         {
-          if (!cObjects.TryGetValue(h, out i))
+          if (!cObjects.TryGetValue(objnam, out obj))
           {
-            i = new PentairObject(h);
-            cObjects[h] = i;
+            obj = new PentairObject(objnam);
+            cObjects[objnam] = obj;
           }
 
-          bool t = i.Type.Length > 0;
-          i.update(n);
-          if (!t && i.Type.Length > 0) l = true;
+          bool hadType = obj.Type.Length > 0;
+          obj.update(values);
+          if (!hadType && obj.Type.Length > 0) typed = true;
         }
       }
 
-      return l;
+      return typed;
     }
   }
 }
