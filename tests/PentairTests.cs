@@ -161,7 +161,7 @@ namespace SOLNOTEC.Tests {
             string body = "{\"objnam\": \"B1\", \"params\": {\"OBJTYP\": \"BODY\", \"SUBTYP\": \"POOL\", \"SNAME\": \"Pool\"}}";
             string heaters = ",{\"objnam\": \"H1\", \"params\": {\"OBJTYP\": \"HEATER\", \"SUBTYP\": \"SOLAR\"}},{\"objnam\": \"H2\", \"params\": {\"OBJTYP\": \"HEATER\", \"SUBTYP\": \"GAS\"}},{\"objnam\": \"H3\", \"params\": {\"OBJTYP\": \"HEATER\", \"SUBTYP\": \"HEATPUMP\"}}";
             using (Link l = new Link(Link.Table("[" + body + heaters + "]"))) {
-                Assert.Equal(new[] { 1, 3, 4, 5, 6, 7, 8, 9, 10 }.Select(k => PoolControllerHeater.TempSensorTypeEquipment[k]), l.Value("B1:htest", PoolControllerBody.Heat).available);
+                Assert.Equal(new[] { 1, 3, 4, 5, 6, 7, 8, 9, 10 }.Select(k => PoolControllerHeater.HeatSources[k]), l.Value("B1:htest", PoolControllerBody.Heat).available);
             }
             using (Link l = new Link(Link.Table("[" + body + "]"))) {
                 Assert.Equal(SOLNOTECPoolPartPartType.Sensor, l.Part("B1:htest").Capabilities.poolPart.type);

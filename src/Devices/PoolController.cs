@@ -12,7 +12,7 @@ namespace SOLNOTEC.Devices
     public const string Name = "IntelliCenter"; //* ID of the pool controller device
 
     //* keys asked of every object before the build: what update() reads to build the parts
-    public static readonly string[] statusAndNameKeys = { "OBJTYP", "SUBTYP", "ORDER", PoolControllerCircuit.sname, PoolControllerCircuit.statesKey, PoolControllerCircuit.UsageKey, PoolControllerPump.leakKey, };
+    public static readonly string[] statusAndNameKeys = { "OBJTYP", "SUBTYP", "ORDER", PoolControllerCircuit.sname, PoolControllerCircuit.statesKey, PoolControllerCircuit.UsageKey, PoolControllerPump.wattsKey, };
   }
 
   public static class PoolControllerCircuit
@@ -36,7 +36,7 @@ namespace SOLNOTEC.Devices
     public const string LowTemp = "LOTMP"; //* heat setpoint
     public const string HighTemp = "HITMP"; //* cool setpoint
     public const string LastTemp = "LSTTMP"; //* last water temperature
-    public const string HeatMode = "MODE"; //* heat source key of TempSensorTypeEquipment
+    public const string HeatMode = "MODE"; //* heat source key of HeatSources
     public const string HeatStatus = "HTMODE"; //* heating now
     public const string HeatSource = "HTSRC"; //* heater object
     public const string Heat = "Heat Source"; //* value name of the heat source choice
@@ -47,10 +47,9 @@ namespace SOLNOTEC.Devices
   public static class PoolControllerPump
   {
     public const string obj = "PUMP";
-    public const string prim = "RPM";
-    public const string secs = "GPM";
-    public const string okey4 = "PWR"; //* watts
-    public const string leakKey = okey4; //* watts at build time: a pump that reads none shows no Watts
+    public const string rpmKey = "RPM";
+    public const string gpmKey = "GPM";
+    public const string wattsKey = "PWR"; //* watts, also read at build time: a pump that reads none shows no Watts
   }
 
   public static class PoolControllerSensor
@@ -73,7 +72,7 @@ namespace SOLNOTEC.Devices
     public const string stop = "STOP"; //* active setpoint
 
     //* heat sources by key; 2 also names the heat part
-    public static readonly Dictionary<int, string> TempSensorTypeEquipment = new Dictionary<int, string>()
+    public static readonly Dictionary<int, string> HeatSources = new Dictionary<int, string>()
     {
       [1] = "Off", [2] = "Heater", [3] = "Solar Only", [4] = "Solar Preferred", [5] = "Gas Heater", [6] = "Solar and Gas",
       [7] = "Heat Pump Only", [8] = "Heat Pump Preferred", [9] = "Hybrid Gas", [10] = "Hybrid Heat Pump",
@@ -84,7 +83,7 @@ namespace SOLNOTEC.Devices
   public static class PoolControllerIntellibrite
   {
     public const string obj = "CIRCGRP"; //* light group
-    public const string sub = "USE"; //* colour of a group member
+    public const string colorKey = "USE"; //* colour of a group member
     public const string lightMode = "ACT"; //* light show of a colour light
 
     //* light show code to name

@@ -416,10 +416,10 @@ namespace SOLNOTEC.Devices {
         switch (o.Type) {
         case PoolControllerBody.obj: return new string[] { PoolControllerCircuit.statesKey, PoolControllerBody.HeatMode, PoolControllerBody.HeatStatus, PoolControllerBody.LowTemp, PoolControllerBody.HighTemp, PoolControllerBody.LastTemp, PoolControllerBody.HeatSource, "UOM", PoolControllerCircuit.sname, };
         case PoolControllerCircuit.obj: return new string[] { PoolControllerCircuit.statesKey, PoolControllerIntellibrite.lightMode, PoolControllerCircuit.sname, PoolControllerCircuit.UsageKey, };
-        case PoolControllerPump.obj: return new string[] { PoolControllerCircuit.statesKey, PoolControllerPump.prim, PoolControllerPump.okey4, PoolControllerPump.secs, PoolControllerCircuit.sname, };
+        case PoolControllerPump.obj: return new string[] { PoolControllerCircuit.statesKey, PoolControllerPump.rpmKey, PoolControllerPump.wattsKey, PoolControllerPump.gpmKey, PoolControllerCircuit.sname, };
         case PoolControllerSensor.obj: return new string[] { PoolControllerSensor.WATER, PoolControllerSensor.probeKey, PoolControllerCircuit.sname, };
         case PoolControllerHeater.obj: return new string[] { PoolControllerBody.Active, PoolControllerBody.Temp, PoolControllerHeater.start, PoolControllerHeater.stop, PoolControllerCircuit.sname, };
-        case PoolControllerIntellibrite.obj: return new string[] { PoolControllerCircuit.statesKey, PoolControllerIntellibrite.sub, PoolControllerCircuit.sname, };
+        case PoolControllerIntellibrite.obj: return new string[] { PoolControllerCircuit.statesKey, PoolControllerIntellibrite.colorKey, PoolControllerCircuit.sname, };
         }
         // Objects of other types, such as "_5451", are asked for the controller keys (version,
         // units, type).
@@ -467,7 +467,7 @@ namespace SOLNOTEC.Devices {
         bool hasHeater = sources.Count > 1;
         string id1 = o.Objnam + ":htest";
         SOLNOTECPoolPartPartType type = hasHeater ? SOLNOTECPoolPartPartType.Heater : SOLNOTECPoolPartPartType.Sensor;
-        SOLNOTECBaseDevice part = create(id1, o.Name + " " + (hasHeater ? PoolControllerHeater.TempSensorTypeEquipment[2] : "Temperature"), type, existingParts);
+        SOLNOTECBaseDevice part = create(id1, o.Name + " " + (hasHeater ? PoolControllerHeater.HeatSources[2] : "Temperature"), type, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
         string units = isMetric ? "C" : "F";
         SOLNOTECPoolPartValue setpoint = null;
@@ -532,7 +532,7 @@ namespace SOLNOTEC.Devices {
         if (cooling.Contains("IHEATER")) solar.Add(13);
         // Distinct removes duplicate keys before building the dictionary, which would otherwise
         // throw.
-        return solar.Distinct().ToDictionary(k => k, k => PoolControllerHeater.TempSensorTypeEquipment[k]);
+        return solar.Distinct().ToDictionary(k => k, k => PoolControllerHeater.HeatSources[k]);
     }
 
     private SOLNOTECPoolPartDevice create(string id1, string name, SOLNOTECPoolPartPartType type, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
@@ -621,16 +621,16 @@ namespace SOLNOTEC.Devices {
         SOLNOTECPoolPartValue RPM = cap.addValue("RPM", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.OnOffValues, "Power", false);
         // The Watts value is added only when the pump's leak key holds a positive number at build
         // time; otherwise it stays null and is skipped on refresh.
-        SOLNOTECPoolPartValue watts = (o.number(PoolControllerPump.leakKey) ?? 0) > 0 ? cap.addValue("Watts", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.OnOffValues, "Power", false) : null;
+        SOLNOTECPoolPartValue watts = (o.number(PoolControllerPump.wattsKey) ?? 0) > 0 ? cap.addValue("Watts", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.OnOffValues, "Power", false) : null;
         SOLNOTECPoolPartValue GPM = cap.addValue("GPM", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.OnOffValues, "Power", false);
         GPM.units = "GPM";
         void update() {
             PentairObject t = Objects[o.Objnam];
             if (t == null) return;
             power.isOn = t[PoolControllerCircuit.statesKey] == "ON";
-            RPM.number = t.real(PoolControllerPump.prim) ?? 0;
-            GPM.number = t.real(PoolControllerPump.secs) ?? 0;
-            if (watts != null) { watts.number = t.real(PoolControllerPump.okey4) ?? 0; }
+            RPM.number = t.real(PoolControllerPump.rpmKey) ?? 0;
+            GPM.number = t.real(PoolControllerPump.gpmKey) ?? 0;
+            if (watts != null) { watts.number = t.real(PoolControllerPump.wattsKey) ?? 0; }
         }
         updaters[part.ID] = update;
         update();
