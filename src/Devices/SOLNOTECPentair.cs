@@ -18,7 +18,7 @@ namespace SOLNOTEC.Devices {
     public const int answerSeconds = 5;
     public const int reconnectSeconds = 5;
 
-    private static readonly string[] treeControllerKeys = new string[] { "VER", "UOM", "OBJTYP" };
+    private static readonly string[] controllerKeys = new string[] { "VER", "UOM", "OBJTYP" };
     private static readonly string[] colorLights = new string[] { PoolControllerCircuit.Lights[1], PoolControllerCircuit.Lights[5], PoolControllerCircuit.Lights[2] };
 
     public int Port { get; private set; } = SOLNOTECPentair.defaultPort;
@@ -36,7 +36,7 @@ namespace SOLNOTEC.Devices {
 
     public SOLNOTECPoolControllerDevice Controller { get; private set; }
     private readonly Dictionary<string, Action> updaters = new Dictionary<string, Action>();
-    private readonly object lock1 = new object();
+    private readonly object devicesLock = new object();
     public bool isLoaded { get; private set; }
 
     public string Name => Objects.text("_5451", "OBJTYP") ?? "IntelliCenter";
@@ -147,19 +147,18 @@ namespace SOLNOTEC.Devices {
     private void listen() {
         onConsole?.Invoke("SOLNOTECPentair listen: " + Address);
         send("RequestParamList", new JObject() {
-            ["objectList"] = new JArray() { List("_5451", treeControllerKeys) },
+            ["objectList"] = new JArray() { List("_5451", controllerKeys) },
         });
     }
 
     public void Query() {
         onConsole?.Invoke("SOLNOTECPentair Query: " + Address);
-        JObject tun = new JObject() {
+        queried = send("RequestParamList", new JObject() {
             ["cmd"] = string.Empty,
             ["objectList"] = new JArray() { List(PoolController.obj, PoolController.statusAndNameKeys) },
-        };
-        queried = send("RequestParamList", tun);
+        });
         send("RequestParamList", new JObject() {
-            ["objectList"] = new JArray() { List("_5451", treeControllerKeys) },
+            ["objectList"] = new JArray() { List("_5451", controllerKeys) },
         });
     }
 
@@ -202,14 +201,14 @@ namespace SOLNOTEC.Devices {
         };
     }
 
-    private string send(string cmd, JObject tun) {
+    private string send(string cmd, JObject message) {
         string queryID;
         // Query IDs come from a shared counter under idLock, so replies can be matched to requests
         // even when several threads send. The first ID is "1".
         lock (idLock) { queryID = (++id).ToString(); }
-        tun["command"] = cmd;
-        tun["queryID"] = queryID;
-        string line = tun.ToString(Formatting.None);
+        message["command"] = cmd;
+        message["queryID"] = queryID;
+        string line = message.ToString(Formatting.None);
         onConsole?.Invoke("SOLNOTECPentair " + Address + " " + line);
         try {
             // When not connected the message is logged and dropped, but a queryID is still
@@ -297,9 +296,9 @@ namespace SOLNOTEC.Devices {
             bool wasUnavailable = !Controller.isAvailable;
             if (wasUnavailable) { setAvailable(true); }
             // onUpdate fires only when a shown value, name, firmware or availability differs,
-            // judged by comparing the text snapshot from _update before and after the updaters
+            // judged by comparing the text from _snapshot before and after the updaters
             // run.
-            if (_buttons() || wasUnavailable) { onUpdate?.Invoke(Controller); }
+            if (_refresh() || wasUnavailable) { onUpdate?.Invoke(Controller); }
         } catch (JsonReaderException e) {
             onConsole?.Invoke("SOLNOTECPentair " + Address + " RX JSON: " + e.Message);
         } catch (Exception e) {
@@ -309,7 +308,7 @@ namespace SOLNOTEC.Devices {
 
     private void create() {
         onConsole?.Invoke("SOLNOTECPentair create: " + Address);
-        lock (lock1) {
+        lock (devicesLock) {
             if (Controller == null) {
                 Controller = new SOLNOTECPoolControllerDevice() {
                     ID = PoolController.Name,
@@ -326,7 +325,7 @@ namespace SOLNOTEC.Devices {
 
     private void update() {
         onConsole?.Invoke(string.Format("SOLNOTEC {0} update {1}", Address, Objects.All.Count));
-        lock (lock1) {
+        lock (devicesLock) {
             SOLNOTECPoolController c = Controller.Capabilities.poolController;
             // Existing devices are looked up by ID so a rebuild reuses the same device objects;
             // ToDictionary throws if two parts share an ID.
@@ -347,7 +346,7 @@ namespace SOLNOTEC.Devices {
                 // circuit is left out.
                 if (o[PoolControllerCircuit.UsageKey] == "on") { parts.Add(switchPart(o, SOLNOTECPoolPartPartType.Relay, existingParts)); continue; }
             }
-            foreach (PentairObject o in Objects.OfType(PoolControllerPump.obj)) { parts.Add(othpmp(o, existingParts)); }
+            foreach (PentairObject o in Objects.OfType(PoolControllerPump.obj)) { parts.Add(otherPump(o, existingParts)); }
             foreach (PentairObject o in Objects.OfType(PoolControllerSensor.obj)) {
                 if (o.Subtype == PoolControllerSensor.AIR) { parts.Add(tempPart(o, SOLNOTECPoolPartPartType.AirTemperature, "Air Temperature", existingParts)); continue; }
                 if (o.Subtype == "SOLAR") { parts.Add(tempPart(o, SOLNOTECPoolPartPartType.Sensor, "Water Sensor", existingParts)); continue; }
@@ -364,26 +363,26 @@ namespace SOLNOTEC.Devices {
         }
     }
 
-    private bool _buttons() {
+    private bool _refresh() {
         onConsole?.Invoke("SOLNOTECPentair _buttons: " + Address);
         bool changed;
-        lock (lock1) {
-            string update1 = _update();
+        lock (devicesLock) {
+            string before = _snapshot();
             foreach (Action a in updaters.Values) { a(); }
             Controller.Name = Name;
             Controller.FirmwareVersion = FirmwareVersion;
-            changed = _update() != update1;
+            changed = _snapshot() != before;
         }
         return changed;
     }
 
-    private string _update() {
+    private string _snapshot() {
         SOLNOTECPoolController c = Controller.Capabilities.poolController;
         IEnumerable<SOLNOTECBaseDevice> joined = c.parts.Concat(c.pools).Concat(c.pools.SelectMany(p => p.Capabilities.pool.parts));
         // The snapshot lists every part, pool and pool part with its values, so any visible change
         // alters the string.
-        string roundUp = string.Join(";", joined.Select(p => p.ID + "=" + _describe(p)));
-        return string.Format("{0},{1},{2},{3}", Controller.isAvailable, Controller.Name, Controller.FirmwareVersion, roundUp);
+        string values = string.Join(";", joined.Select(p => p.ID + "=" + _describe(p)));
+        return string.Format("{0},{1},{2},{3}", Controller.isAvailable, Controller.Name, Controller.FirmwareVersion, values);
     }
 
     private static string _describe(SOLNOTECBaseDevice d) {
@@ -396,7 +395,7 @@ namespace SOLNOTEC.Devices {
 
     private void setAvailable(bool b) {
         onConsole?.Invoke(string.Format("SOLNOTECPentair {0} setAvailable {1}", Address, b));
-        lock (lock1) {
+        lock (devicesLock) {
             // Before the first load there are no devices to mark, so availability changes are
             // ignored.
             if (!isLoaded) return;
@@ -423,7 +422,7 @@ namespace SOLNOTEC.Devices {
         }
         // Objects of other types, such as "_5451", are asked for the controller keys (version,
         // units, type).
-        return treeControllerKeys;
+        return controllerKeys;
     }
 
     private SOLNOTECBaseDevice pool(PentairObject o, Dictionary<string, SOLNOTECBaseDevice> existingPools, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
@@ -450,13 +449,13 @@ namespace SOLNOTEC.Devices {
         string id1 = o.Objnam + ":RUN";
         SOLNOTECBaseDevice part = create(id1, o.Name + ", RPM", SOLNOTECPoolPartPartType.FilterPump, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
-        SOLNOTECPoolPartValue RPM = cap.addValue("Power", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
-        RPM.onSetOn = (bool b) => { setParam(o.Objnam, PoolControllerCircuit.statesKey, b ? "on" : "off"); };
+        SOLNOTECPoolPartValue power = cap.addValue("Power", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
+        power.onSetOn = (bool b) => { setParam(o.Objnam, PoolControllerCircuit.statesKey, b ? "on" : "off"); };
         // The refresh reads Objects at call time, not the captured object, so it follows later
         // merges; a missing object shows as off.
-        void updateRPM() => RPM.isOn = Objects[o.Objnam]?.isOn ?? false;
-        updaters[part.ID] = updateRPM;
-        updateRPM();
+        void update() => power.isOn = Objects[o.Objnam]?.isOn ?? false;
+        updaters[part.ID] = update;
+        update();
         return part;
     }
 
@@ -514,25 +513,25 @@ namespace SOLNOTEC.Devices {
     }
 
     private Dictionary<int, string> heatSources() {
-        HashSet<string> cooling = new HashSet<string>(Objects.OfType(PoolControllerHeater.obj).Select(so => so.Subtype));
-        bool hc = cooling.Contains("SOLAR");
+        HashSet<string> subtypes = new HashSet<string>(Objects.OfType(PoolControllerHeater.obj).Select(h => h.Subtype));
+        bool hasSolar = subtypes.Contains(PoolControllerHeater.SOLAR);
         // Heat source keys are built from the present subtypes; for example subtypes SOLAR and GAS
         // give keys 1, 3, 4, 5 and 6, assuming GAS is not in notHeater.
-        bool hh = cooling.Any(sk => !PoolControllerSensor.notHeater.Contains(sk));
-        List<int> solar = new List<int>() { 1 };
-        if (cooling.Contains("SUPERCHLOR")) solar.Add(2);
-        if (hc) solar.Add(3);
-        if (hc && hh) solar.Add(4);
-        bool notht = cooling.Contains("GENERIC") || cooling.Contains("GAS");
-        if (notht) solar.Add(5);
-        if (notht && hc) solar.Add(6);
-        if (cooling.Contains("HEATPUMP") || cooling.Contains("HXHEAT")) solar.AddRange(new int[] { 7, 8, 9, 10 });
-        if (cooling.Contains("DMDHEAT")) solar.Add(11);
-        if (cooling.Contains("MASTER")) solar.Add(12);
-        if (cooling.Contains("IHEATER")) solar.Add(13);
+        bool hasHeater = subtypes.Any(s => !PoolControllerSensor.notHeater.Contains(s));
+        List<int> keys = new List<int>() { 1 };
+        if (subtypes.Contains("SUPERCHLOR")) keys.Add(2);
+        if (hasSolar) keys.Add(3);
+        if (hasSolar && hasHeater) keys.Add(4);
+        bool hasGas = subtypes.Contains(PoolControllerHeater.GENERIC) || subtypes.Contains("GAS");
+        if (hasGas) keys.Add(5);
+        if (hasGas && hasSolar) keys.Add(6);
+        if (subtypes.Contains("HEATPUMP") || subtypes.Contains("HXHEAT")) keys.AddRange(new int[] { 7, 8, 9, 10 });
+        if (subtypes.Contains("DMDHEAT")) keys.Add(11);
+        if (subtypes.Contains("MASTER")) keys.Add(12);
+        if (subtypes.Contains("IHEATER")) keys.Add(13);
         // Distinct removes duplicate keys before building the dictionary, which would otherwise
         // throw.
-        return solar.Distinct().ToDictionary(k => k, k => PoolControllerHeater.HeatSources[k]);
+        return keys.Distinct().ToDictionary(k => k, k => PoolControllerHeater.HeatSources[k]);
     }
 
     private SOLNOTECPoolPartDevice create(string id1, string name, SOLNOTECPoolPartPartType type, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
@@ -613,7 +612,7 @@ namespace SOLNOTEC.Devices {
         return part;
     }
 
-    private SOLNOTECBaseDevice othpmp(PentairObject o, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
+    private SOLNOTECBaseDevice otherPump(PentairObject o, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
         string id1 = o.Objnam;
         SOLNOTECBaseDevice part = create(id1, o.Name, SOLNOTECPoolPartPartType.OtherPump, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
@@ -641,16 +640,16 @@ namespace SOLNOTEC.Devices {
         string id1 = o.Objnam;
         SOLNOTECBaseDevice part = create(id1, o.Name, SOLNOTECPoolPartPartType.Setpoint, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
-        SOLNOTECPoolPartValue waterTemperature = cap.addValue("Active", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Slider, null, true);
-        waterTemperature.units = "F";
-        waterTemperature.range = new SOLNOTECRange() { min = 0, max = 100, step = 1 };
-        waterTemperature.onSetNumber = (d) => { setParam(o.Objnam, PoolControllerBody.Temp, Math.Round(d).ToString(CultureInfo.InvariantCulture)); };
+        SOLNOTECPoolPartValue setpoint = cap.addValue("Active", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Slider, null, true);
+        setpoint.units = "F";
+        setpoint.range = new SOLNOTECRange() { min = 0, max = 100, step = 1 };
+        setpoint.onSetNumber = (d) => { setParam(o.Objnam, PoolControllerBody.Temp, Math.Round(d).ToString(CultureInfo.InvariantCulture)); };
         SOLNOTECPoolPartValue activeSetpoint = cap.addValue("Setpoint", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
         activeSetpoint.units = "F";
         void update() {
             PentairObject t = Objects[o.Objnam];
             if (t == null) { return; }
-            waterTemperature.number = t.real(PoolControllerBody.Temp) ?? 0;
+            setpoint.number = t.real(PoolControllerBody.Temp) ?? 0;
             activeSetpoint.number = t.real(PoolControllerBody.Active) ?? 0;
         }
         updaters[part.ID] = update;
