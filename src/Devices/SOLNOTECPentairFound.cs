@@ -8,7 +8,7 @@ namespace SOLNOTEC.Devices
   {
     private string cInstance = string.Empty; //* Instance        = unique name of server at this address
     private string cAddress = string.Empty; //* Address         = address of server
-    private int cPort = 6681; //*Port            = port server is listening on
+    private int cPort = SOLNOTECPentair.defaultPort; //*Port            = port server is listening on
 
     public SOLNOTECPentairFound()
     {
