@@ -197,7 +197,7 @@ namespace SOLNOTEC.Devices {
     private static JObject List(string objnam, IEnumerable<string> attrs) {
         return new JObject() {
             ["objectName"] = objnam,
-            ["keys"] = new JArray(attrs.Cast<object>().ToArray()),
+            ["keys"] = new JArray(attrs),
         };
     }
 
@@ -446,8 +446,7 @@ namespace SOLNOTEC.Devices {
     }
 
     private SOLNOTECBaseDevice pump(PentairObject o, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
-        string id1 = o.Objnam + ":RUN";
-        SOLNOTECBaseDevice part = create(id1, o.Name + ", RPM", SOLNOTECPoolPartPartType.FilterPump, existingParts);
+        SOLNOTECBaseDevice part = create(o.Objnam + ":RUN", o.Name + ", RPM", SOLNOTECPoolPartPartType.FilterPump, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
         SOLNOTECPoolPartValue power = cap.addValue("Power", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
         power.onSetOn = (bool b) => { setParam(o.Objnam, PoolControllerCircuit.statesKey, b ? "on" : "off"); };
@@ -464,9 +463,8 @@ namespace SOLNOTEC.Devices {
         // One source is always present (key 1), so a heater is shown only when at least one more
         // heat source exists.
         bool hasHeater = sources.Count > 1;
-        string id1 = o.Objnam + ":htest";
         SOLNOTECPoolPartPartType type = hasHeater ? SOLNOTECPoolPartPartType.Heater : SOLNOTECPoolPartPartType.Sensor;
-        SOLNOTECBaseDevice part = create(id1, o.Name + " " + (hasHeater ? PoolControllerHeater.HeatSources[2] : "Temperature"), type, existingParts);
+        SOLNOTECBaseDevice part = create(o.Objnam + ":htest", o.Name + " " + (hasHeater ? PoolControllerHeater.HeatSources[2] : "Temperature"), type, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
         string units = isMetric ? "C" : "F";
         SOLNOTECPoolPartValue setpoint = null;
@@ -534,12 +532,12 @@ namespace SOLNOTEC.Devices {
         return keys.Distinct().ToDictionary(k => k, k => PoolControllerHeater.HeatSources[k]);
     }
 
-    private SOLNOTECPoolPartDevice create(string id1, string name, SOLNOTECPoolPartPartType type, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
+    private SOLNOTECPoolPartDevice create(string partID, string name, SOLNOTECPoolPartPartType type, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
         // An existing device with this ID that is not a pool part is replaced by a new part.
-        SOLNOTECPoolPartDevice part = existingParts.TryGetValue(id1, out SOLNOTECBaseDevice found) ? found as SOLNOTECPoolPartDevice : null;
+        SOLNOTECPoolPartDevice part = existingParts.TryGetValue(partID, out SOLNOTECBaseDevice found) ? found as SOLNOTECPoolPartDevice : null;
         if (part == null) {
             part = new SOLNOTECPoolPartDevice() {
-                ID = id1,
+                ID = partID,
                 Manufacturer = "Pentair",
                 Model = "IntelliCenter",
             };
@@ -584,8 +582,7 @@ namespace SOLNOTEC.Devices {
     }
 
     private SOLNOTECBaseDevice tempPart(PentairObject o, SOLNOTECPoolPartPartType type, string name, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
-        string id1 = o.Objnam;
-        SOLNOTECBaseDevice part = create(id1, name, type, existingParts);
+        SOLNOTECBaseDevice part = create(o.Objnam, name, type, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
         SOLNOTECPoolPartValue temp = cap.addValue("Temp", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
         temp.units = isMetric ? "C" : "F";
@@ -601,8 +598,7 @@ namespace SOLNOTEC.Devices {
     }
 
     private SOLNOTECBaseDevice switchPart(PentairObject o, SOLNOTECPoolPartPartType type, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
-        string id1 = o.Objnam;
-        SOLNOTECBaseDevice part = create(id1, o.Name, type, existingParts);
+        SOLNOTECBaseDevice part = create(o.Objnam, o.Name, type, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
         SOLNOTECPoolPartValue power = cap.addValue("Power", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, true);
         power.onSetOn = (bool b) => { setParam(o.Objnam, PoolControllerCircuit.statesKey, b ? "on" : "off"); };
@@ -613,8 +609,7 @@ namespace SOLNOTEC.Devices {
     }
 
     private SOLNOTECBaseDevice otherPump(PentairObject o, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
-        string id1 = o.Objnam;
-        SOLNOTECBaseDevice part = create(id1, o.Name, SOLNOTECPoolPartPartType.OtherPump, existingParts);
+        SOLNOTECBaseDevice part = create(o.Objnam, o.Name, SOLNOTECPoolPartPartType.OtherPump, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
         SOLNOTECPoolPartValue power = cap.addValue("Power", SOLNOTECPoolValueKind.OnOff, SOLNOTECPoolPartRenderHint.OnOff, null, false);
         SOLNOTECPoolPartValue RPM = cap.addValue("RPM", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.OnOffValues, "Power", false);
@@ -637,8 +632,7 @@ namespace SOLNOTEC.Devices {
     }
 
     private SOLNOTECBaseDevice setpoint(PentairObject o, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
-        string id1 = o.Objnam;
-        SOLNOTECBaseDevice part = create(id1, o.Name, SOLNOTECPoolPartPartType.Setpoint, existingParts);
+        SOLNOTECBaseDevice part = create(o.Objnam, o.Name, SOLNOTECPoolPartPartType.Setpoint, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
         SOLNOTECPoolPartValue setpoint = cap.addValue("Active", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Slider, null, true);
         setpoint.units = "F";
@@ -658,8 +652,7 @@ namespace SOLNOTEC.Devices {
     }
 
     private SOLNOTECBaseDevice heater(PentairObject o, Dictionary<string, SOLNOTECBaseDevice> existingParts) {
-        string id1 = o.Objnam;
-        SOLNOTECBaseDevice part = create(id1, o.Name, SOLNOTECPoolPartPartType.Sensor, existingParts);
+        SOLNOTECBaseDevice part = create(o.Objnam, o.Name, SOLNOTECPoolPartPartType.Sensor, existingParts);
         SOLNOTECPoolPart cap = part.Capabilities.poolPart;
         SOLNOTECPoolPartValue temp = cap.addValue("Water Temperature", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
         SOLNOTECPoolPartValue active = cap.addValue("Active Setpoint", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.Status, null, false);
