@@ -15,9 +15,8 @@ namespace SOLNOTEC.SDK.Device
         protected override CPLLCSDKExtensionUIButtonList newList(String item, int number)
         {
             onConsole?.Invoke($"new [CPLLCSDKDeviceListInterlock] device: {owner.Name}-item:{item}-number{number})");
-            CPLLCSDKExtensionUIListInterlock item_list = new CPLLCSDKExtensionUIListInterlock(uiBoard, device.coverType,
+            return new CPLLCSDKExtensionUIListInterlock(uiBoard, device.coverType,
                 100, item, number);
-            return item_list;
         }
         /// <summary>
         /// Empty string, not null, when the list was built by another newList override or the cast
