@@ -81,23 +81,23 @@ namespace SOLNOTEC.License
 
     public void Start()
     {
-      string b = cAssembly.GetName().Name;
+      string driver = cAssembly.GetName().Name;
       setDriverVersion(SOLNOTECLicenseFiles.driverVersion(cAssembly));
       if (driverVersion == string.Empty) setDriverVersion("?");
 
-      onConsole?.Invoke("cDebugSwitch.Start " + b);
+      onConsole?.Invoke("cDebugSwitch.Start " + driver);
       if (cForced) CrestronConsole.PrintLine(cModule + ": " + driverVersion + ": driver restarted ...");
 
       //* switch is on, when Driver.flag or Development.flag are set.
-      cDriverFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, b); //* SOLNOTEC/Debug/<Driver>.flag
+      cDriverFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, driver); //* SOLNOTEC/Debug/<Driver>.flag
       cDevelopmentFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, SOLNOTECLicensePaths.cDevelopment); //* SOLNOTEC/Debug/Development.flag
 
-      SOLNOTECFileFlag[] cd = { cDriverFlag, cDevelopmentFlag };
-      foreach (SOLNOTECFileFlag d in cd)
+      SOLNOTECFileFlag[] flags = { cDriverFlag, cDevelopmentFlag };
+      foreach (SOLNOTECFileFlag flag in flags)
       {
-        d.onException = flagException;
-        d.onChanged = flagChanged;
-        d.Start();
+        flag.onException = flagException;
+        flag.onChanged = flagChanged;
+        flag.Start();
       }
     }
 
